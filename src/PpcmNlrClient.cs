@@ -83,8 +83,7 @@ namespace LorleFen.Ppcm.NonLinearRegression
 
         public int CoefficientCount
         {
-            // The ushort cast wraps values above 65535. ParameterCount is at most 6, but
-            // IterationLimit can exceed that range.
+            // ParameterCount is at most 6, so the ushort cast never wraps.
             get { return (ushort)nlr.ParameterCount; }
             set { nlr.ParameterCount = value; }
         }
@@ -96,7 +95,7 @@ namespace LorleFen.Ppcm.NonLinearRegression
 
         public int IterationLimit
         {
-            get { return (ushort)nlr.IterationLimit; }
+            get { return nlr.IterationLimit; }
             set { nlr.IterationLimit = value; }
         }
 
