@@ -141,7 +141,7 @@ namespace LorleFen.Ppcm.NonLinearRegression
             {
                 for (j = i + 1; j < mfit; j++)
                 {
-                    if (lista[j] <= lista[i])
+                    if (lista[j] > lista[i])
                         covar[lista[j], lista[i]] = covar[i, j];
                     else
                         covar[lista[i], lista[j]] = covar[i, j];
@@ -159,7 +159,7 @@ namespace LorleFen.Ppcm.NonLinearRegression
                 covar[lista[j], lista[j]] = covar[0, j];
             for (j = 1; j < ma; j++)
             {
-                for (i = 0; i < j - 1; i++)
+                for (i = 0; i < j; i++)
                     covar[i, j] = covar[j, i];
             }
         }
