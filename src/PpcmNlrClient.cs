@@ -83,8 +83,7 @@ namespace LorleFen.Ppcm.NonLinearRegression
 
         public int CoefficientCount
         {
-            // ParameterCount is at most 6, so the ushort cast never wraps.
-            get { return (ushort)nlr.ParameterCount; }
+            get { return nlr.ParameterCount; }
             set { nlr.ParameterCount = value; }
         }
 
