@@ -44,10 +44,6 @@ namespace LorleFen.Ppcm.NonLinearRegression
             nlr.Execute(y, x, sig, arrayOfParameterGuesses);
         }
 
-        /// <summary>
-        /// Returns the live array inside the fitter, so a later Execute or a change to
-        /// CoefficientCount changes or replaces what was returned.
-        /// </summary>
         public double GetCoefficient(int index)
         {
             return nlr.Parameters[index];
@@ -76,6 +72,10 @@ namespace LorleFen.Ppcm.NonLinearRegression
 
         #endregion
 
+        /// <summary>
+        /// Returns the live array inside the fitter, so a later Execute or a change to
+        /// CoefficientCount changes or replaces what was returned.
+        /// </summary>
         public double[] GetCoefficients()
         {
             return nlr.Parameters;
