@@ -69,7 +69,7 @@ namespace LorleFen.Ppcm.NonLinearRegression
         #region class-level data members
 
         /// <summary>
-        /// These two limits are never read in the shown code; only BigDouble2 and SmallDouble2 are
+        /// These two limits are never read; only BigDouble2 and SmallDouble2 are
         /// used to clamp values.
         /// </summary>
         private const double BigDouble = 1.0E300; // Used as upper limit to avoid overflows.
